@@ -7,8 +7,8 @@ namespace PrinterService.Core.Models;
 /// </summary>
 public class PrintJob
 {
-    public string JobId { get; set; } = string.Empty;
-    public string PrinterName { get; set; } = string.Empty;
+    public string Id { get; set; } = string.Empty;
+    public string Type { get; set; } = string.Empty;
     public string Content { get; set; } = string.Empty;
     /// <summary>
     /// Defaults to 1 when the API payload omits a copy count.
