@@ -60,7 +60,7 @@ public static class PrintJobServer
 
         signed.MapDelete("/{id}", (string id) =>
         {
-            lock (jobs) return jobs.Remove(Find(id)!) ? Results.Ok(new { success = true }) : Results.NotFound();
+            lock (jobs) return Find(id) is { } job && jobs.Remove(job) ? Results.Ok(new { success = true }) : Results.NotFound();
         });
 
         signed.MapDelete("/", () =>

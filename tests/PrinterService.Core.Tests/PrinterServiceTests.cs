@@ -27,6 +27,18 @@ public class PrinterServiceTests : IAsyncLifetime
         }
     }
 
+    /// <summary>
+    /// Runs the service's polling until the condition holds, then cancels it and waits for it to stop.
+    /// </summary>
+    private static async Task PollUntil(PrinterService service, Func<Task<bool>> condition)
+    {
+        using var cts = new CancellationTokenSource();
+        var polling = service.StartPollingAsync(cts.Token);
+        await WaitUntil(condition);
+        cts.Cancel();
+        await polling;
+    }
+
     [Fact]
     public async Task ApiClient_CallsEachRoute()
     {
@@ -71,13 +83,10 @@ public class PrinterServiceTests : IAsyncLifetime
         var bill = await _server.AddJobAsync("BILL", Pdf);
         using var client = Client();
         var service = new PrinterService(client, _printer, _config);
-        using var cts = new CancellationTokenSource();
 
-        var polling = service.StartPollingAsync(cts.Token);
-        await WaitUntil(async () => (await _server.JobsAsync("COMPLETED")).Count == 2);
-        cts.Cancel();
-        await polling;
+        await PollUntil(service, async () => (await _server.JobsAsync("COMPLETED")).Count == 2);
 
+        Assert.Equal([kitchen, bill], (await _server.JobsAsync("COMPLETED")).Select(j => j.Id));
         Assert.Equal(["Mutfak Yazıcı", "Hesap Yazıcı"], _printer.Printed.Select(p => p.Printer));
         Assert.All(_printer.Printed, p => Assert.Equal(Pdf, p.Data));
         Assert.Empty(service.GetPendingRetryJobs());
@@ -91,12 +100,8 @@ public class PrinterServiceTests : IAsyncLifetime
         var second = await _server.AddJobAsync("KITCHEN", Pdf);
         using var client = Client();
         var service = new PrinterService(client, _printer, _config);
-        using var cts = new CancellationTokenSource();
 
-        var polling = service.StartPollingAsync(cts.Token);
-        await WaitUntil(async () => (await _server.JobsAsync("FAILED")).Count == 2 && service.GetPendingRetryJobs().Count == 2);
-        cts.Cancel();
-        await polling;
+        await PollUntil(service, async () => (await _server.JobsAsync("FAILED")).Count == 2 && service.GetPendingRetryJobs().Count == 2);
 
         Assert.All(await _server.JobsAsync("FAILED"), j => Assert.Equal("Yazdırma başarısız", j.Error));
         Assert.All(service.GetPendingRetryJobs(), f => Assert.Equal("Yazdırma başarısız", f.LastError));
