@@ -74,10 +74,11 @@ public class PrinterService
                     allJobsToProcess.AddRange(jobs);
                     // The retry jobs are copied under the lock so the loop below can run without
                     // holding it, while ProcessJobAsync adds entries to or removes them from the
-                    // same list.
-                    allJobsToProcess.AddRange(_pendingRetryJobs.Select(f => f.Job));
+                    // same list. A retry job that the server still lists as pending is taken once.
+                    allJobsToProcess.AddRange(_pendingRetryJobs.Select(f => f.Job).Where(r => !jobs.Any(j => j.Id == r.Id)));
                 }
                 
+                var errorsBeforeCycle = consecutiveErrors;
                 foreach (var job in allJobsToProcess)
                 {
                     try
@@ -99,12 +100,11 @@ public class PrinterService
                     }
                 }
                 
-                // Reset error counter when there were jobs to process
-                if (allJobsToProcess.Count > 0)
+                // Reset error counter when there were jobs to process and none of them threw
+                if (allJobsToProcess.Count > 0 && consecutiveErrors == errorsBeforeCycle)
                 {
-                    // The counter is reset whenever there was at least one job, even if every job
-                    // in the cycle threw. A cycle that has jobs therefore never backs off, and
-                    // only polling failures or empty cycles keep the count going.
+                    // A cycle in which a job threw keeps the count, so its next cycle backs off;
+                    // empty cycles keep the count as it was.
                     consecutiveErrors = 0;
                 }
                 
@@ -200,6 +200,10 @@ public class PrinterService
             errorMessage = $"PDF download exception: {ex.Message}";
             jobSuccess = false;
         }
+
+        // A download cut short by cancellation is no failure of the job: polling stops and the
+        // job stays pending on the server.
+        cancellationToken.ThrowIfCancellationRequested();
 
         // If PDF download failed, report error immediately
         if (pdfData == null || pdfData.Length == 0)
@@ -413,6 +417,7 @@ public class PrinterService
                 
                 if (success)
                 {
+                    await _apiClient.CompleteJobAsync(failedJob.Job.Id, true, null, cancellationToken);
                     RemoveFailedJob(failedJob.Job.Id);
                     _logger?.LogInformation("Job {JobId} retry successful", jobId);
                 }

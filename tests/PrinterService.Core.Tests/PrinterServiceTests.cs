@@ -109,6 +109,7 @@ public class PrinterServiceTests : IAsyncLifetime
         _printer.Succeeds = true;
         await service.RetryJobAsync(first);
         Assert.Equal(second, Assert.Single(service.GetPendingRetryJobs()).Job.Id);
+        Assert.Equal((first, null), Assert.Single(await _server.JobsAsync("COMPLETED")));
 
         // A retry whose PDF can no longer be downloaded stays in the list with that error.
         var errors = service.GetPendingRetryJobs()[0].ErrorCount;
