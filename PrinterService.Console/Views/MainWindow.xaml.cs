@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using PrinterService.Console.Services;
 using PrinterService.Console.ViewModels;
-using PrinterService.Console.Views;
 
 namespace PrinterService.Console.Views
 {
